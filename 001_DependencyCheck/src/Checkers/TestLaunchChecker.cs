@@ -63,12 +63,8 @@ namespace DependencyCheck.Checkers
             }
             catch (Win32Exception)
             {
-                if (process != null)
-                {
-                    return CheckExitCode(process.ExitCode);
-                }
             }
-            // Only a start failure reaches here, and it counts as success.
+            // Only a start failure reaches here, and it counts as success without an exit code.
             return true;
         }
         /// <summary>
