@@ -1,4 +1,4 @@
-using Math;
+using MapConverter.Math;
 using System;
 using System.Globalization;
 using System.IO;

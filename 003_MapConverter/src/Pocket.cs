@@ -5,8 +5,7 @@ using System.Text;
 using System.Xml.Linq;
 using System.Globalization;
 using System.IO;
-using IO;
-using Math;
+using MapConverter.Math;
 
 namespace MapConverter
 {

@@ -36,7 +36,7 @@ namespace MapConverter
                 Directory.CreateDirectory(CACHE_FOLDER());
             }
             // With no arguments, Run scans this folder.
-            LevelsDirectory = new DirectoryInfo(@"..\..\export\levels").FullName;
+            LevelsDirectory = new DirectoryInfo("../../export/levels").FullName;
         }
         /// <summary>
         /// Removes the whole cache folder with its contents.
@@ -94,7 +94,7 @@ namespace MapConverter
                 var map = new NavigationMap();
                 map.Load(root);
                 var saveFilename = Path.GetDirectoryName(filename)
-                    + "\\" + Path.GetFileNameWithoutExtension(filename) + ".bmap";
+                    + "/" + Path.GetFileNameWithoutExtension(filename) + ".bmap";
                 // The output sits beside the source with a .bmap extension. FileMode.Create
                 // overwrites an existing file.
                 var writer = new BinaryWriter(File.Open(saveFilename, FileMode.Create));
