@@ -89,9 +89,9 @@ namespace db3converter
             // Relative export folders are resolved from the executable's folder, not from the
             // caller's working directory.
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location));
-            DbDirectory = new DirectoryInfo(@"..\..\export\db").FullName;
-            OutDirectory = new DirectoryInfo(@"..\..\export\levels").FullName;
-            MeshesDirectory = new DirectoryInfo(@"..\..\export\meshes\").FullName;
+            DbDirectory = new DirectoryInfo("../../export/db").FullName;
+            OutDirectory = new DirectoryInfo("../../export/levels").FullName;
+            MeshesDirectory = new DirectoryInfo("../../export/meshes/").FullName;
         }
 
         private void addGEntity(DBEntry dbentry, int nPEntityId)
@@ -215,7 +215,7 @@ namespace db3converter
             sortEntries(db);
             // Keeps the sub-folder layout under the output folder. This works only when Filename
             // begins with DbDirectory; paths given on the command line must match it exactly.
-            string RelativeName = @"\" + Filename.Substring(DbDirectory.Length);
+            string RelativeName = "/" + Filename.Substring(DbDirectory.Length);
 
             // Removes everything after the last dot, so "a.b.db3" becomes "a.b", before ".g" and
             // ".p" are appended.

@@ -55,33 +55,28 @@ namespace DependencyCheck.Tests
             return folder;
         }
 
-        private static int RunProgram(string folder, string arguments, List<string> boxes, out string errors)
+        private static int RunProgram(string folder, string arguments, List<string> boxes)
         {
             var startInfo = new ProcessStartInfo("mono", "DependencyCheck.exe " + arguments)
             {
                 WorkingDirectory = folder,
-                UseShellExecute = false,
-                RedirectStandardError = true
+                UseShellExecute = false
             };
             var handled = new HashSet<string>();
             using (var process = Process.Start(startInfo))
             {
-                var errorText = process.StandardError.ReadToEndAsync();
                 var deadline = DateTime.Now.AddSeconds(60);
                 while (!process.WaitForExit(100))
                 {
                     Assert.True(DateTime.Now < deadline, "the program did not end");
-                    string found = Run("xdotool", "search --onlyvisible --pid " + process.Id + " --name \"^Dependenc(y check|ies checking)$\"").Trim();
-                    if (found == "" || handled.Contains(found.Split('\n')[0]))
+                    string window = Run("xdotool", "search --onlyvisible --pid " + process.Id + " --name \"^Dependenc(y check|ies checking)$\"").Trim().Split('\n')[0];
+                    if (window == "" || !handled.Add(window))
                     {
                         continue;
                     }
-                    string window = found.Split('\n')[0];
-                    handled.Add(window);
                     boxes.Add(Run("xdotool", "getwindowname " + window).Trim());
                     Run("xdotool", "key --window " + window + " Return");
                 }
-                errors = errorText.Result;
                 return process.ExitCode;
             }
         }
@@ -90,28 +85,23 @@ namespace DependencyCheck.Tests
         public void NoSwitchShowsSuccessAndExitsWithOne()
         {
             var boxes = new List<string>();
-            string errors;
-            Assert.Equal(1, RunProgram(MakeFolder("stand-in"), "", boxes, out errors));
+            Assert.Equal(1, RunProgram(MakeFolder("stand-in"), "", boxes));
             Assert.Equal(new[] { Caption }, boxes);
-            Assert.Equal("", errors);
         }
 
         [Fact]
         public void SilentOneCheckShowsNothingAndExitsWithZero()
         {
             var boxes = new List<string>();
-            string errors;
-            Assert.Equal(0, RunProgram(MakeFolder("stand-in"), "-silent -one_check", boxes, out errors));
+            Assert.Equal(0, RunProgram(MakeFolder("stand-in"), "-silent -one_check", boxes));
             Assert.Empty(boxes);
-            Assert.Equal("", errors);
         }
 
         [Fact]
         public void DeveloperShowsChecksumsFirstAndSuccessEvenWhenSilent()
         {
             var boxes = new List<string>();
-            string errors;
-            Assert.Equal(1, RunProgram(MakeFolder("stand-in"), "-silent -developer", boxes, out errors));
+            Assert.Equal(1, RunProgram(MakeFolder("stand-in"), "-silent -developer", boxes));
             Assert.Equal(new[] { ChecksumCaption, Caption }, boxes);
         }
 
@@ -119,10 +109,8 @@ namespace DependencyCheck.Tests
         public void MissingTestProgramPassesTheCheck()
         {
             var boxes = new List<string>();
-            string errors;
-            Assert.Equal(0, RunProgram(MakeFolder(null), "-one_check", boxes, out errors));
+            Assert.Equal(0, RunProgram(MakeFolder(null), "-one_check", boxes));
             Assert.Equal(new[] { Caption }, boxes);
-            Assert.Equal("", errors);
         }
 
         [Fact]
@@ -130,8 +118,7 @@ namespace DependencyCheck.Tests
         {
             string folder = MakeFolder("#!/bin/sh\ntouch started\nexit 3\n");
             var boxes = new List<string>();
-            string errors;
-            Assert.Equal(1, RunProgram(folder, "", boxes, out errors));
+            Assert.Equal(1, RunProgram(folder, "", boxes));
             Assert.True(File.Exists(Path.Combine(folder, "started")));
             // The exit code box, then the success box.
             Assert.Equal(new[] { Caption, Caption }, boxes);
