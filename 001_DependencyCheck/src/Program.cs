@@ -48,9 +48,8 @@ namespace DependencyCheck
                         MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
                 }
             }
-            // The exit code depends only on -one_check: 0 with it and 1 without it, regardless of
-            // the check result.
-            if (isOneCheck)
+            // The exit code follows the check result: 0 on success and 1 on failure.
+            if (checkResult)
             {
                 return 0;
             }

@@ -82,10 +82,10 @@ namespace DependencyCheck.Tests
         }
 
         [Fact]
-        public void NoSwitchShowsSuccessAndExitsWithOne()
+        public void NoSwitchShowsSuccessAndExitsWithZero()
         {
             var boxes = new List<string>();
-            Assert.Equal(1, RunProgram(MakeFolder("stand-in"), "", boxes));
+            Assert.Equal(0, RunProgram(MakeFolder("stand-in"), "", boxes));
             Assert.Equal(new[] { Caption }, boxes);
         }
 
@@ -101,7 +101,7 @@ namespace DependencyCheck.Tests
         public void DeveloperShowsChecksumsFirstAndSuccessEvenWhenSilent()
         {
             var boxes = new List<string>();
-            Assert.Equal(1, RunProgram(MakeFolder("stand-in"), "-silent -developer", boxes));
+            Assert.Equal(0, RunProgram(MakeFolder("stand-in"), "-silent -developer", boxes));
             Assert.Equal(new[] { ChecksumCaption, Caption }, boxes);
         }
 
@@ -118,7 +118,7 @@ namespace DependencyCheck.Tests
         {
             string folder = MakeFolder("#!/bin/sh\ntouch started\nexit 3\n");
             var boxes = new List<string>();
-            Assert.Equal(1, RunProgram(folder, "", boxes));
+            Assert.Equal(0, RunProgram(folder, "", boxes));
             Assert.True(File.Exists(Path.Combine(folder, "started")));
             // The exit code box, then the success box.
             Assert.Equal(new[] { Caption, Caption }, boxes);

@@ -64,6 +64,13 @@ namespace DependencyCheck.Checkers
             catch (Win32Exception)
             {
             }
+            finally
+            {
+                if (process != null)
+                {
+                    process.Dispose();
+                }
+            }
             // Only a start failure reaches here, and it counts as success without an exit code.
             return true;
         }
