@@ -270,8 +270,9 @@ namespace MapConverter
         // Save binary
         public void Save(BinaryWriter writer)
         {
-            writer.Write((uint)m_name.Length);
-            writer.Write(m_utf8Encoding.GetBytes(m_name));
+            byte[] binName = m_utf8Encoding.GetBytes(m_name);
+            writer.Write((uint)binName.Length);
+            writer.Write(binName);
 
             // Transform
             double[] transform = Transform.ToDoubleArray();

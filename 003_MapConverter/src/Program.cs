@@ -80,11 +80,18 @@ namespace MapConverter
             }
             catch (Exception ex)
             {
-                // try with UTF-8 encoding
-                string cache_filename = EncodeToUtf8(filename);
-                // This retry is outside any try. If it throws, the exception leaves Convert, Run
-                // stops, and Main returns 1 for the whole batch.
-                root = XElement.Load(cache_filename);
+                try
+                {
+                    // try with UTF-8 encoding
+                    string cache_filename = EncodeToUtf8(filename);
+                    root = XElement.Load(cache_filename);
+                }
+                catch (Exception retryEx)
+                {
+                    Console.WriteLine(retryEx.Message);
+                    // The file counts as failed, but Run carries on with the remaining files.
+                    return false;
+                }
                 // Prints the first load error even when the retry succeeds.
                 Console.WriteLine(ex.Message);
             }
@@ -97,9 +104,10 @@ namespace MapConverter
                     + "/" + Path.GetFileNameWithoutExtension(filename) + ".bmap";
                 // The output sits beside the source with a .bmap extension. FileMode.Create
                 // overwrites an existing file.
-                var writer = new BinaryWriter(File.Open(saveFilename, FileMode.Create));
-                map.Save(writer);
-                writer.Close();
+                using (var writer = new BinaryWriter(File.Open(saveFilename, FileMode.Create)))
+                {
+                    map.Save(writer);
+                }
             }
             catch (Exception ex)
             {
@@ -157,6 +165,9 @@ namespace MapConverter
             try
             {
 
+                // Paths on the command line are taken from the caller's working directory, which
+                // the constructor changes.
+                args = Array.ConvertAll(args, Path.GetFullPath);
                 var converter = new Program();
                 int result = 0;
                 result = converter.Run(args);
@@ -167,7 +178,7 @@ namespace MapConverter
             {
                 Console.ForegroundColor = ConsoleColor.White;
                 Console.WriteLine(ex.Message);
-                // Exceptions from the constructor, the folder scan or the retry load end here.
+                // Exceptions from the constructor or the folder scan end here.
                 return 1;
             }
         }

@@ -314,10 +314,10 @@ namespace MapConverter
         /// </summary>
         public void Save(BinaryWriter writer)
         {
-            // The prefix is m_name.Length, the count of UTF-16 characters, not the byte count that
-            // follows. The two agree only for ASCII names; "Straße" writes 6 but 7 bytes.
-            writer.Write((uint)m_name.Length);
-            writer.Write(m_utf8Encoding.GetBytes(m_name));
+            // The prefix is the UTF-8 byte count of the name; "Straße" writes 7.
+            byte[] binName = m_utf8Encoding.GetBytes(m_name);
+            writer.Write((uint)binName.Length);
+            writer.Write(binName);
 
             // The 1 : 0 expression is an int, so this flag takes 4 bytes, unlike the single-byte
             // burst flags below.

@@ -258,10 +258,10 @@ namespace MapConverter
             writer.Write((uint)m_connectionsGUIDs.Count);
             for (int i = 0; i < m_connectionsGUIDs.Count; i++)
             {
-                // This prefix is the UTF-16 character count of the id. It equals the number of
-                // bytes written only when every character is ASCII.
-                writer.Write((uint)m_connectionsGUIDs[i].Length);
-                writer.Write(m_utf8Encoding.GetBytes(m_connectionsGUIDs[i]));
+                // The length prefix is the UTF-8 byte count of the id.
+                byte[] binGUID = m_utf8Encoding.GetBytes(m_connectionsGUIDs[i]);
+                writer.Write((uint)binGUID.Length);
+                writer.Write(binGUID);
                 writer.Write((uint)m_connectionRoadIDs[i]);
                 writer.Write((uint)m_graphicsTypes[i]);
                 writer.Write((uint)m_graphicsDirs[i]);

@@ -34,6 +34,7 @@ namespace MapConverter.Tests
         {
             var startInfo = new ProcessStartInfo("mono", Path.Combine(root, "bin", "MapConverter", "MapConverter.exe") + " " + arguments)
             {
+                WorkingDirectory = root,
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
@@ -53,7 +54,7 @@ namespace MapConverter.Tests
                 Assert.Equal('1', reader.ReadChar());
                 Assert.Equal('0', reader.ReadChar());
                 Assert.Equal(1u, reader.ReadUInt32());
-                Assert.Equal((uint)roadName.Length, reader.ReadUInt32());
+                Assert.Equal((uint)Encoding.UTF8.GetByteCount(roadName), reader.ReadUInt32());
                 Assert.Equal(roadName, Encoding.UTF8.GetString(reader.ReadBytes(Encoding.UTF8.GetByteCount(roadName))));
                 // Density flag, density, congestion, burst flags, traffic types, spline type,
                 // flags and seven side uints.
@@ -77,7 +78,8 @@ namespace MapConverter.Tests
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "test.map"), "<?xml version=\"1.0\" encoding=\"utf-8\"?>" + GoodMap("Main"));
             string output;
-            Assert.Equal(0, RunProgram(root, Path.Combine(folder, "test.map"), out output));
+            // A relative path is taken from the working directory.
+            Assert.Equal(0, RunProgram(root, Path.Combine("maps", "test.map"), out output));
             Assert.StartsWith("1 files to convert", output);
             Assert.Contains(Path.Combine(folder, "test.map") + "\nOk", output);
             AssertRoad(Path.Combine(folder, "test.bmap"), "Main");
@@ -119,8 +121,11 @@ namespace MapConverter.Tests
             File.WriteAllText(Path.Combine(levels, "bad.map"),
                 "<map><intersections><intersection><connection id=\"1\"><RoadsDir RoadPointId=\"2\" Dir=\"Up\"/></connection></intersection></intersections></map>");
             File.WriteAllText(Path.Combine(levels, "good.map"), GoodMap("Good"));
+            // Not XML at all, so the retry as UTF-8 fails too.
+            File.WriteAllText(Path.Combine(levels, "broken.map"), "<map><roads>");
             string output;
-            Assert.Equal(1, RunProgram(root, Path.Combine(levels, "bad.map") + " " + Path.Combine(levels, "good.map"), out output));
+            Assert.Equal(1, RunProgram(root, Path.Combine(levels, "broken.map") + " " + Path.Combine(levels, "bad.map") + " " + Path.Combine(levels, "good.map"), out output));
+            Assert.Contains("The following elements are not closed: roads, map. Line 1, position 13.\nFailed", output);
             Assert.Contains("Non-existent road direction in intersection\nFailed", output);
             AssertRoad(Path.Combine(levels, "good.bmap"), "Good");
         }

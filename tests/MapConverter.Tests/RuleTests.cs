@@ -120,6 +120,7 @@ namespace MapConverter.Tests
             Assert.Equal(1u, reader.ReadUInt32());
             Assert.Equal(9, reader.ReadInt32());
             Assert.Equal(0.5f, reader.ReadSingle());
+            Assert.Equal("Площадь", ReadString(Saved(new Intersection(), "<intersection Intersection='Площадь'/>")));
         }
 
         [Fact]
@@ -138,7 +139,8 @@ namespace MapConverter.Tests
             Assert.Equal(new uint[] { 0, 0 }, new[] { reader.ReadUInt32(), reader.ReadUInt32() });
             Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
 
-            reader = Saved(new TrafficLight(), "<trafficlightNew broken='true'><stateChangeSettings><yellow time='1.5'/><greenBlink/></stateChangeSettings></trafficlightNew>");
+            reader = Saved(new TrafficLight(), "<trafficlightNew broken='true'><stateChangeSettings><yellow time='1.5'/><greenBlink/></stateChangeSettings>"
+                + "<graphics><connection id='Юг' RoadPointId='2'/></graphics></trafficlightNew>");
             Assert.Equal("10", new string(reader.ReadChars(2)));
             reader.ReadBytes(5);
             Assert.Equal("none", ReadString(reader));
@@ -148,6 +150,8 @@ namespace MapConverter.Tests
                 settings[i] = new string(reader.ReadChars(2)) + reader.ReadSingle().ToString(Culture);
             }
             Assert.Equal(new[] { "000", "000", "101.5", "110", "000", "000", "000", "000", "000" }, settings);
+            Assert.Equal(1u, reader.ReadUInt32());
+            Assert.Equal("Юг", ReadString(reader));
         }
 
         [Fact]
