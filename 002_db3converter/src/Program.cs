@@ -317,15 +317,17 @@ namespace db3converter
         {
             var result = new List<DBEntry>();
             DbConnection cnn = new SQLiteConnection();
+            DbCommand cmd = null;
+            DbDataReader rdr = null;
 
             try
             {
                 cnn.ConnectionString = "Data Source=" + Filename;
                 cnn.Open();
 
-                DbCommand cmd = cnn.CreateCommand();
+                cmd = cnn.CreateCommand();
                 cmd.CommandText = "SELECT GUID, _Category, Transform, Graphics, Physics FROM _Entities";
-                DbDataReader rdr = cmd.ExecuteReader();
+                rdr = cmd.ExecuteReader();
 
                 while (rdr.Read())
                 {
@@ -374,6 +376,14 @@ namespace db3converter
             }
             finally
             {
+                if (rdr != null)
+                {
+                    rdr.Dispose();
+                }
+                if (cmd != null)
+                {
+                    cmd.Dispose();
+                }
                 cnn.Close();
             }
 
