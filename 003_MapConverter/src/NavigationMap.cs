@@ -36,8 +36,8 @@ namespace MapConverter
             // and aborts loading the whole map.
             m_shifted = smap_attrib == null ? false : bool.Parse(smap_attrib.Value); // когда прописано "checked", этот атрибут отсутствует
 
-            XAttribute levwords_attrib = node.Attribute("leftside");
-            m_leftside = levwords_attrib == null ? false : bool.Parse(levwords_attrib.Value);
+            XAttribute leftside_attrib = node.Attribute("leftside");
+            m_leftside = leftside_attrib == null ? false : bool.Parse(leftside_attrib.Value);
 
             // Roads
             XElement roads_node = node.Nodes().

@@ -35,13 +35,13 @@ namespace MapConverter
             {
             // The en-US culture makes '.' the decimal separator whatever the machine's locale, so
             // values like "2.5" parse the same everywhere.
-            CultureInfo japaneseCulture = CultureInfo.GetCultureInfo("en-US");
+            CultureInfo cultureInfo = CultureInfo.GetCultureInfo("en-US");
 
             var attr = node.Attribute("IsLeft");
             m_isLeft = attr != null ? bool.Parse(attr.Value) : false;
 
             attr = node.Attribute("Width");
-            m_width = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+            m_width = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
             attr = node.Attribute("ParkingType");
             m_parkingType = attr != null ? uint.Parse(attr.Value) : 0;
@@ -50,13 +50,13 @@ namespace MapConverter
             m_hasMarkings = attr != null ? bool.Parse(attr.Value) : false;
 
             attr = node.Attribute("MarkingAngle");
-            m_markingAngle = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+            m_markingAngle = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
             attr = node.Attribute("MarkingInterval");
-            m_markingInterval = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+            m_markingInterval = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
             attr = node.Attribute("MarkingLength");
-            m_markinglength = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+            m_markinglength = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
             // Only direct child elements named "parkingpoint" are read; nested or differently
             // named elements are ignored.
@@ -68,12 +68,12 @@ namespace MapConverter
                 point.id = attr != null ? uint.Parse(attr.Value) : 0;
 
                 attr = pt.Attribute("splinePosition");
-                point.splinePosition = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+                point.splinePosition = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
                 attr = pt.Attribute("transform");
                 // Unlike the other attributes, transform has no default, so a point without it
                 // fails the load with an exception.
-                point.transform = new Matrix(attr.Value, japaneseCulture);
+                point.transform = new Matrix(attr.Value, cultureInfo);
 
                 m_points.Add(point);
                 }

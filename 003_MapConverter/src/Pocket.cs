@@ -25,7 +25,7 @@ namespace MapConverter
 
         public bool Load(XElement node)
             {
-            CultureInfo japaneseCulture = CultureInfo.GetCultureInfo("en-US");
+            CultureInfo cultureInfo = CultureInfo.GetCultureInfo("en-US");
 
             foreach (XElement pt in (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "pocketpoint" select (XElement)n))
                 {
@@ -36,7 +36,7 @@ namespace MapConverter
 
                 attr = pt.Attribute("transform");
                 // A pocketpoint without a transform attribute throws instead of defaulting.
-                point.transform = new Matrix(attr.Value, japaneseCulture);
+                point.transform = new Matrix(attr.Value, cultureInfo);
 
                 m_points.Add(point);
                 }

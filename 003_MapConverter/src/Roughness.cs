@@ -31,16 +31,16 @@ namespace MapConverter
         public bool Load(XElement node)
             {
             // The en-US culture keeps decimal parsing the same on any locale.
-            CultureInfo japaneseCulture = CultureInfo.GetCultureInfo("en-US");
+            CultureInfo cultureInfo = CultureInfo.GetCultureInfo("en-US");
 
             var attr = node.Attribute("StartPos");
-            m_startPos = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+            m_startPos = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
             attr = node.Attribute("EndPos");
-            m_endPos = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+            m_endPos = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
             attr = node.Attribute("Amplitude");
-            m_amplitude = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+            m_amplitude = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
             foreach (XElement roughnessNode in (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "Lane" select (XElement)n))
                 {
@@ -51,10 +51,10 @@ namespace MapConverter
                 lane.number = attr != null ? int.Parse(attr.Value) : 0;
 
                 attr = roughnessNode.Attribute("Shift");
-                lane.shift = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+                lane.shift = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
                 attr = roughnessNode.Attribute("Width");
-                lane.width = attr != null ? (float)double.Parse(attr.Value, japaneseCulture) : 0.0f;
+                lane.width = attr != null ? (float)double.Parse(attr.Value, cultureInfo) : 0.0f;
 
                 m_lanes.Add(lane);
                 }

@@ -59,7 +59,7 @@ namespace MapConverter
         {
             // A fixed en-US culture makes "." the decimal separator whatever the machine culture
             // is, so "1.5" always parses as 1.5.
-            CultureInfo ci1 = CultureInfo.GetCultureInfo("en-US");
+            CultureInfo ci = CultureInfo.GetCultureInfo("en-US");
             // SingleOrDefault throws if the element appears more than once, and returns null if it
             // is missing.
             XElement nodeCSParameter = (from n in node.Nodes() where n is XElement && ((XElement)n).Name == strParamName select (XElement)n).SingleOrDefault();
@@ -70,7 +70,7 @@ namespace MapConverter
                 if(tattr != null)
                 {
                     m_changeStateSettingsIsDefault.Add(false);
-                    m_changeStateSettingsTimes.Add((float)double.Parse(tattr.Value, ci1));
+                    m_changeStateSettingsTimes.Add((float)double.Parse(tattr.Value, ci));
                 }
                 else
                 {
@@ -92,7 +92,7 @@ namespace MapConverter
         /// </summary>
         public bool Load(XElement node)
         {
-            CultureInfo ci1 = CultureInfo.GetCultureInfo("en-US");
+            CultureInfo ci = CultureInfo.GetCultureInfo("en-US");
             XAttribute tattr = node.Attribute("broken");
             // The "broken" attribute is required. If it is missing, tattr is null and reading
             // Value throws.
@@ -112,17 +112,17 @@ namespace MapConverter
                 m_firstRoadID = int.Parse(tattr.Value);
             }
             m_generatePedestrianLogic = false;
-            XElement nodeCSParams1a = (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "generatePedestrianLogic" select (XElement)n).SingleOrDefault();
-            if (nodeCSParams1a != null)
+            XElement nodeGeneratePedestrianLogic = (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "generatePedestrianLogic" select (XElement)n).SingleOrDefault();
+            if (nodeGeneratePedestrianLogic != null)
             {
-                tattr = nodeCSParams1a.Attribute("value");
+                tattr = nodeGeneratePedestrianLogic.Attribute("value");
                 m_generatePedestrianLogic = bool.Parse(tattr.Value);
             }
             m_changeStatePattern = "none";
-            XElement nodeCSParams1 = (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "stateChangePattern" select (XElement)n).SingleOrDefault();
-            if (nodeCSParams1 != null)
+            XElement nodeStateChangePattern = (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "stateChangePattern" select (XElement)n).SingleOrDefault();
+            if (nodeStateChangePattern != null)
             {
-                tattr = nodeCSParams1.Attribute("type");
+                tattr = nodeStateChangePattern.Attribute("type");
                 int tIntVal;
                 // Any numeric type value is written as "Default", and any other text is written as
                 // it stands.
@@ -136,21 +136,21 @@ namespace MapConverter
                 }
             }
 
-            XElement nodeCSParams2 = (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "stateChangeSettings" select (XElement)n).SingleOrDefault();
-            if (nodeCSParams2 != null)
+            XElement nodeStateChangeSettings = (from n in node.Nodes() where n is XElement && ((XElement)n).Name == "stateChangeSettings" select (XElement)n).SingleOrDefault();
+            if (nodeStateChangeSettings != null)
             {
                 // Call order must follow eChangeStateParameter, because Save reads these lists by
                 // enum position. Adding a parameter needs a call here and an enum member before
                 // cspCount.
-                ProcessChangeStateParameter(nodeCSParams2, "redProlongation");
-                ProcessChangeStateParameter(nodeCSParams2, "redYellow");
-                ProcessChangeStateParameter(nodeCSParams2, "yellow");
-                ProcessChangeStateParameter(nodeCSParams2, "greenBlink");
-                ProcessChangeStateParameter(nodeCSParams2, "greenAdditionalBlink");
-                ProcessChangeStateParameter(nodeCSParams2, "redProlongationPedestrian");
-                ProcessChangeStateParameter(nodeCSParams2, "greenReductionPedestrian");
-                ProcessChangeStateParameter(nodeCSParams2, "greenBlinkPedestrian");
-                ProcessChangeStateParameter(nodeCSParams2, "redBlinkPedestrian");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "redProlongation");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "redYellow");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "yellow");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "greenBlink");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "greenAdditionalBlink");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "redProlongationPedestrian");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "greenReductionPedestrian");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "greenBlinkPedestrian");
+                ProcessChangeStateParameter(nodeStateChangeSettings, "redBlinkPedestrian");
             }
             else
             {
@@ -191,7 +191,7 @@ namespace MapConverter
                     tattr = nodeState.Attribute("duration");
                     // The duration is parsed as a double and narrowed to float, because Save
                     // writes 4 bytes.
-                    newState.duration = (float)double.Parse(tattr.Value, ci1);
+                    newState.duration = (float)double.Parse(tattr.Value, ci);
                     XElement nodeStateLogic = (from n in nodeState.Nodes() where n is XElement && ((XElement)n).Name == "logic" select (XElement)n).SingleOrDefault();
                     if (nodeStateLogic != null)
                     {
@@ -244,9 +244,9 @@ namespace MapConverter
             writer.Write((uint)m_firstRoadID);
             writer.Write(m_generatePedestrianLogic ? '1' : '0');
             // The length prefix is the UTF-8 byte count, not the character count.
-            byte[] b0 = m_utf8Encoding.GetBytes(m_changeStatePattern);
-            writer.Write((uint)b0.Length);
-            writer.Write(b0);
+            byte[] binPattern = m_utf8Encoding.GetBytes(m_changeStatePattern);
+            writer.Write((uint)binPattern.Length);
+            writer.Write(binPattern);
             // Assumes each list holds exactly cspCount entries, which Load guarantees only when it
             // runs once on a fresh instance.
             for (int i = 0; i < (int)eChangeStateParameter.cspCount; i++)
