@@ -403,7 +403,7 @@ namespace MapConverter
             /// The four slots are indexed by eDirection, so the file holds them in enum order Left,
             /// Right, Forward, Backward, not in XML attribute order. A missing attribute leaves 0.
             /// </summary>
-            public float[] Probs = new float[4];
+            public float[] Probs = new float[(int)eDirection.dCount];
         }
 
         public struct IntersectionMarking
