@@ -504,8 +504,7 @@ namespace db3converter
                         // transform
                         foreach (float value in o.Transform)
                         {
-                            var vf = (float) value;
-                            file.Write(vf);
+                            file.Write(value);
                         }
 
                         // filename
@@ -521,8 +520,7 @@ namespace db3converter
                         // transform
                         foreach (float value in o.Transform)
                         {
-                            var vf = (float) value;
-                            file.Write(vf);
+                            file.Write(value);
                         }
 
                         // filename
@@ -565,14 +563,12 @@ namespace db3converter
                         // position
                         foreach (float value in ph.position)
                         {
-                            var vf = (float) value;
-                            file.Write(vf);
+                            file.Write(value);
                         }
                         // matrix 3x3
                         foreach (float value in ph.matrix33)
                         {
-                            var vf = (float) value;
-                            file.Write(vf);
+                            file.Write(value);
                         }
                         // mesh filename
                         writeString(ph.MeshFilename, file);
@@ -591,14 +587,12 @@ namespace db3converter
                         // position
                         foreach (float value in pe.position)
                         {
-                            var vf = (float) value;
-                            file.Write(vf);
+                            file.Write(value);
                         }
                         // rotation
                         foreach (float value in pe.rotation)
                         {
-                            var vf = (float) value;
-                            file.Write(vf);
+                            file.Write(value);
                         }
                         // Ini filename
                         writeString(pe.IniFilename, file);

@@ -87,7 +87,7 @@ namespace MapConverter
             // BinaryWriter encodes a char with its own encoding; with the default UTF-8 writer '1'
             // or '0' is a single byte (0x31 or 0x30), not a 0/1 bool byte. The reader must expect
             // the same encoding.
-            writer.Write((Char)(m_isManuallyArranged ? '1' : '0'));
+            writer.Write(m_isManuallyArranged ? '1' : '0');
 
             writer.Write((UInt32)m_roadIDs.Count);
             for (int i = 0; i < m_roadIDs.Count; i++)
@@ -295,8 +295,8 @@ namespace MapConverter
             writer.Write((UInt32)m_settings.m_ringEntranceLaneChoiceType);
             // Each flag is a char written through the writer's encoding, so with the default UTF-8
             // writer it takes one byte, '1' or '0'.
-            writer.Write((Char)(m_settings.m_fakeCrossZoneGenerationEnabled ? '1' : '0'));
-            writer.Write((Char)(m_settings.m_priorityRisingEnabled ? '1' : '0'));
+            writer.Write(m_settings.m_fakeCrossZoneGenerationEnabled ? '1' : '0');
+            writer.Write(m_settings.m_priorityRisingEnabled ? '1' : '0');
             writer.Write(m_settings.m_priorityRisingTime);
         }
 

@@ -91,18 +91,18 @@ namespace MapConverter
             // Booleans are written as 4-byte integers, 1 or 0, so every header field is four bytes
             // wide.
             writer.Write((UInt32)(m_isLeft ? 1 : 0));
-            writer.Write((float)(m_width));
-            writer.Write((UInt32)(m_parkingType));
+            writer.Write(m_width);
+            writer.Write(m_parkingType);
             writer.Write((UInt32)(m_hasMarkings ? 1 : 0));
-            writer.Write((float)(m_markingAngle));
-            writer.Write((float)(m_markingInterval));
-            writer.Write((float)(m_markinglength));
+            writer.Write(m_markingAngle);
+            writer.Write(m_markingInterval);
+            writer.Write(m_markinglength);
 
             // No point count is written; the reader must rely on the four points that Load
             // requires.
             foreach (var point in m_points)
                 {
-                writer.Write((float)(point.splinePosition));
+                writer.Write(point.splinePosition);
                 var transform = point.transform.ToDoubleArray();
                 // Each matrix element is narrowed from double to float, so precision beyond float
                 // is lost.

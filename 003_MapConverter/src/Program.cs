@@ -169,10 +169,7 @@ namespace MapConverter
                 // the constructor changes.
                 args = Array.ConvertAll(args, Path.GetFullPath);
                 var converter = new Program();
-                int result = 0;
-                result = converter.Run(args);
-
-                return result;
+                return converter.Run(args);
             }
             catch (Exception ex)
             {

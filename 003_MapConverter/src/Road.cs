@@ -322,15 +322,15 @@ namespace MapConverter
             // The 1 : 0 expression is an int, so this flag takes 4 bytes, unlike the single-byte
             // burst flags below.
             writer.Write(m_isUseMaxDensity ? 1 : 0);
-            writer.Write((float)m_maxDensity);
-            writer.Write((float)m_congestion);
+            writer.Write(m_maxDensity);
+            writer.Write(m_congestion);
 
             writer.Write((byte)(m_isBurstModeSet ? 1 : 0));
             writer.Write((byte)(m_isBurstModeIn ? 1 : 0));
 
             writer.Write((uint)m_possibleTrafficTypes.Count);
             for (int i = 0; i < m_possibleTrafficTypes.Count; i++)
-                writer.Write((int)m_possibleTrafficTypes[i]);
+                writer.Write(m_possibleTrafficTypes[i]);
 
             //RoadType
             writer.Write((uint)this.m_splineType);

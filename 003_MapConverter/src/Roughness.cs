@@ -69,9 +69,9 @@ namespace MapConverter
 
         public void Save(BinaryWriter writer)
             {
-            writer.Write((float)(m_startPos));
-            writer.Write((float)(m_endPos));
-            writer.Write((float)(m_amplitude));
+            writer.Write(m_startPos);
+            writer.Write(m_endPos);
+            writer.Write(m_amplitude);
             // The lane count comes before the lanes so the reader knows how many 12-byte records
             // follow, for example 3 lanes give 36 bytes.
             writer.Write((UInt32)(m_lanes.Count));
@@ -81,8 +81,8 @@ namespace MapConverter
                 // A negative lane number is cast to its unsigned bit pattern, so -1 is written as
                 // 0xFFFFFFFF.
                 writer.Write((UInt32)(lane.number));
-                writer.Write((float)(lane.shift));
-                writer.Write((float)(lane.width));
+                writer.Write(lane.shift);
+                writer.Write(lane.width);
                 }
             }
         }
