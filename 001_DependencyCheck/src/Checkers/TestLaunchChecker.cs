@@ -51,7 +51,6 @@ namespace DependencyCheck.Checkers
                 startInfo.RedirectStandardError = true;
                 startInfo.RedirectStandardInput = true;
                 startInfo.RedirectStandardOutput = true;
-                startInfo.RedirectStandardOutput = true;
                 startInfo.UseShellExecute = false;
                 process = new Process();
                 process.StartInfo = startInfo;
